@@ -191,6 +191,94 @@ namespace EvbeVan.ExportReportToDb
         #endregion
     }
 
+    internal enum SourceDataType
+    {
+        WebPart,
+        QueryFile
+    }
+
+    internal class WebPartElement
+    {
+        /// <summary>
+        /// The web part on a SharePoint page whose report is exported.
+        /// </summary>
+
+        internal WebPartElement(XmlNode webPartNode)
+        {
+            m_pageUrl = XmlUtilityMethods.GetRequiredAttributeValue(webPartNode, "pageUrl");
+            m_webPartId = XmlUtilityMethods.GetRequiredAttributeValue(webPartNode, "webPartId");
+        }
+
+        private string m_pageUrl;
+        internal string PageUrl
+        {
+            get
+            {
+                return m_pageUrl;
+            }
+        }
+
+        private string m_webPartId;
+        internal string WebPartId
+        {
+            get
+            {
+                return m_webPartId;
+            }
+        }
+    }
+
+    internal class QueryFileElement
+    {
+        /// <summary>
+        /// The query file that is run against a SharePoint site for the exported report.
+        /// </summary>
+
+        internal QueryFileElement(XmlNode queryFileNode)
+        {
+            m_filePath = XmlUtilityMethods.GetRequiredAttributeValue(queryFileNode, "filePath");
+            m_rootHref = XmlUtilityMethods.GetRequiredAttributeValue(queryFileNode, "rootHref");
+            m_fileSourceType = (FileSourceType)Enum.Parse(typeof(FileSourceType), XmlUtilityMethods.GetRequiredAttributeValue(queryFileNode, "fileSourceType"), true);
+            m_scope = (QueryScope)Enum.Parse(typeof(QueryScope), XmlUtilityMethods.GetRequiredAttributeValue(queryFileNode, "scope"), true);
+        }
+
+        private string m_filePath;
+        internal string FilePath
+        {
+            get
+            {
+                return m_filePath;
+            }
+        }
+
+        private string m_rootHref;
+        internal string RootHref
+        {
+            get
+            {
+                return m_rootHref;
+            }
+        }
+
+        private FileSourceType m_fileSourceType;
+        internal FileSourceType FileSourceType
+        {
+            get
+            {
+                return m_fileSourceType;
+            }
+        }
+
+        private QueryScope m_scope;
+        internal QueryScope Scope
+        {
+            get
+            {
+                return m_scope;
+            }
+        }
+    }
+
     internal class TargetDataElement
     {
         /// <summary>
