@@ -69,23 +69,23 @@ namespace EvbeVan.ExportReportToDb
 
         }
 
-        private static void ExportFileManifest(ExportManifest m_settings)
+        private static void ExportFileManifest(ExportManifest manifestSettings)
         {
             //Check to make sure all target columns in the column mappings exist:
             string missingFieldName;
 
-            if (!AllTargetFieldsExist(m_settings, out missingFieldName))
+            if (!AllTargetFieldsExist(manifestSettings, out missingFieldName))
             {
-                Console.WriteLine("The field \"" + missingFieldName + "\" does not exist in the target table \"" + m_settings.TargetData.TableName + "\"");
+                Console.WriteLine("The field \"" + missingFieldName + "\" does not exist in the target table \"" + manifestSettings.TargetData.TableName + "\"");
                 return;
             }
 
             //If the target Db table needs to be cleared; we will do that.
-            if (m_settings.TargetData.ClearTable)
+            if (manifestSettings.TargetData.ClearTable)
             {
-                if (!ClearTable(m_settings.TargetData.TableName, m_settings.TargetData.ConnectionString))
+                if (!ClearTable(manifestSettings.TargetData.TableName, manifestSettings.TargetData.ConnectionString))
                 {
-                    Console.WriteLine("Failed to clear data from table " + m_settings.TargetData.TableName +
+                    Console.WriteLine("Failed to clear data from table " + manifestSettings.TargetData.TableName +
                         " at " +
                         DateTime.Now.ToShortTimeString() + " on " + DateTime.Now.ToShortDateString());
                     return;
@@ -95,7 +95,7 @@ namespace EvbeVan.ExportReportToDb
             //Transfer the xmldata into the database:
             try
             {
-                TransferXmlData(m_settings);
+                TransferXmlData(manifestSettings);
             }
             catch (Exception ex)
             {
@@ -106,7 +106,7 @@ namespace EvbeVan.ExportReportToDb
             //Process the cube if specified:
             try
             {
-                if (m_settings.OlapData != null)
+                if (manifestSettings.OlapData != null)
                 {
                     Console.WriteLine("The OLAP processing is no longer supported - the cube has not been refreshed!");
                 }
@@ -149,17 +149,17 @@ namespace EvbeVan.ExportReportToDb
         /// <summary>
         /// Check to make sure all target columns in the column mappings exist:
         /// </summary>
-        private static bool AllTargetFieldsExist(ExportManifest m_settings, out string missingFieldName)
+        private static bool AllTargetFieldsExist(ExportManifest manifestSettings, out string missingFieldName)
         {
             //Check to make sure all target columns in the column mappings exist:
             StringCollection existingFieldCollection = new StringCollection();
 
             //Get the names of all the fields on the specified table.
 
-            SqlConnection cn = new SqlConnection(m_settings.TargetData.ConnectionString);
+            SqlConnection cn = new SqlConnection(manifestSettings.TargetData.ConnectionString);
             SqlDataAdapter da = new SqlDataAdapter(
                 @"SELECT column_name FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tableName", cn);
-            da.SelectCommand.Parameters.AddWithValue("@tableName", m_settings.TargetData.TableName ?? string.Empty);
+            da.SelectCommand.Parameters.AddWithValue("@tableName", manifestSettings.TargetData.TableName ?? string.Empty);
             DataTable dt = new DataTable();
 
             da.Fill(dt);
@@ -172,11 +172,11 @@ namespace EvbeVan.ExportReportToDb
             cn.Close();
 
             //Now check to make sure they typed in their field names right:
-            foreach (string key in m_settings.TargetData.ColumnMappings.Keys)
+            foreach (string key in manifestSettings.TargetData.ColumnMappings.Keys)
             {
-                if (existingFieldCollection.IndexOf(m_settings.TargetData.ColumnMappings[key]) < 0)
+                if (existingFieldCollection.IndexOf(manifestSettings.TargetData.ColumnMappings[key]) < 0)
                 {
-                    missingFieldName = m_settings.TargetData.ColumnMappings[key];
+                    missingFieldName = manifestSettings.TargetData.ColumnMappings[key];
                     return false;
                 }
             }
@@ -188,25 +188,25 @@ namespace EvbeVan.ExportReportToDb
         /// <summary>
         /// Copies the Xml Webpart data into a database table.
         /// </summary>
-        private static void TransferXmlData(ExportManifest m_settings)
+        private static void TransferXmlData(ExportManifest manifestSettings)
         {
-            PrintHeading("Copying data from XML to table: " + m_settings.TargetData.TableName);
+            PrintHeading("Copying data from XML to table: " + manifestSettings.TargetData.TableName);
 
-            SqlConnection cn = new SqlConnection(m_settings.TargetData.ConnectionString);
-            SqlCommand cmd = new SqlCommand(GetCommandTextTemplate(m_settings), cn);
+            SqlConnection cn = new SqlConnection(manifestSettings.TargetData.ConnectionString);
+            SqlCommand cmd = new SqlCommand(GetCommandTextTemplate(manifestSettings), cn);
 
             Console.WriteLine("Reading EvbeVan Xml Data...");
 
             string xmlString = string.Empty;
             DateTime xmlRetrieveStart = DateTime.Now;
 
-            switch (m_settings.SourceType)
+            switch (manifestSettings.SourceType)
             {
                 case SourceDataType.WebPart:
                     {
                         try
                         {
-                            xmlString = ReporterUtility.GenerateReportAsXml(m_settings.WebPartElement.PageUrl, m_settings.WebPartElement.WebPartId, null);
+                            xmlString = ReporterUtility.GenerateReportAsXml(manifestSettings.WebPartElement.PageUrl, manifestSettings.WebPartElement.WebPartId, null);
                         }
                         catch (Exception ex)
                         {
@@ -218,7 +218,7 @@ namespace EvbeVan.ExportReportToDb
                     }
                 case SourceDataType.QueryFile:
                     {
-                        xmlString = ReporterUtility.GenerateReportAsXml(m_settings.QueryFileElement.FilePath, m_settings.QueryFileElement.RootHref, m_settings.QueryFileElement.FileSourceType, m_settings.QueryFileElement.Scope, null);
+                        xmlString = ReporterUtility.GenerateReportAsXml(manifestSettings.QueryFileElement.FilePath, manifestSettings.QueryFileElement.RootHref, manifestSettings.QueryFileElement.FileSourceType, manifestSettings.QueryFileElement.Scope, null);
                         break;
                     }
             }
@@ -251,7 +251,7 @@ namespace EvbeVan.ExportReportToDb
 
             try
             {
-                foreach (string key in m_settings.TargetData.ColumnMappings.Keys)
+                foreach (string key in manifestSettings.TargetData.ColumnMappings.Keys)
                 {
                     cmd.Parameters.Add("@Src" + key, DBNull.Value);
                 }
@@ -260,7 +260,7 @@ namespace EvbeVan.ExportReportToDb
 
                 foreach (XmlNode webPartDataRowNode in dataRows)
                 {
-                    CreateAndExecuteDataRowQuery(m_settings, cmd, webPartDataRowNode);
+                    CreateAndExecuteDataRowQuery(manifestSettings, cmd, webPartDataRowNode);
                 }
             }
             catch (Exception ex)
@@ -278,7 +278,7 @@ namespace EvbeVan.ExportReportToDb
                 + "." + PadInt(insertTime.Milliseconds, 3) + " seconds");
         }
 
-        private static void CreateAndExecuteDataRowQuery(ExportManifest m_settings, SqlCommand sqlCommand, XmlNode webPartDataRowNode)
+        private static void CreateAndExecuteDataRowQuery(ExportManifest manifestSettings, SqlCommand sqlCommand, XmlNode webPartDataRowNode)
         {
             //First set the defaults
             foreach (SqlParameter param in sqlCommand.Parameters)
@@ -296,12 +296,12 @@ namespace EvbeVan.ExportReportToDb
                     string sourceFieldName = webpartFieldNode.Attributes["Name"].Value;
 
                     //Set the param value ONLY if this is a field we are interested in retrieving:
-                    if (m_settings.TargetData.ColumnMappings[sourceFieldName] != null)
+                    if (manifestSettings.TargetData.ColumnMappings[sourceFieldName] != null)
                     {
                         string fieldValue = webpartFieldNode.InnerText;
 
-                        string targetFieldName = m_settings.TargetData.ColumnMappings[sourceFieldName];
-                        string targetFieldType = m_settings.TargetFieldTypes[targetFieldName];
+                        string targetFieldName = manifestSettings.TargetData.ColumnMappings[sourceFieldName];
+                        string targetFieldType = manifestSettings.TargetFieldTypes[targetFieldName];
 
                         switch (targetFieldType)
                         {
@@ -359,7 +359,7 @@ namespace EvbeVan.ExportReportToDb
             return retVal + numberToWiden.ToString();
         }
 
-        private static string GetCommandTextTemplate(ExportManifest m_settings)
+        private static string GetCommandTextTemplate(ExportManifest manifestSettings)
         {
 
             /*
@@ -371,16 +371,16 @@ namespace EvbeVan.ExportReportToDb
              */
 
             StringBuilder commandText = new StringBuilder();
-            int targetFields = m_settings.TargetData.ColumnMappings.Keys.Count;
+            int targetFields = manifestSettings.TargetData.ColumnMappings.Keys.Count;
 
             commandText.Append("INSERT INTO ");
-            commandText.Append(m_settings.TargetData.TableName);
+            commandText.Append(manifestSettings.TargetData.TableName);
             commandText.Append(" (");
 
             //Add target field names      
             for (int counter = 0; counter < targetFields; counter++)
             {
-                commandText.Append(m_settings.TargetData.ColumnMappings[counter]);
+                commandText.Append(manifestSettings.TargetData.ColumnMappings[counter]);
 
                 if (counter < targetFields - 1)
                 {
@@ -397,7 +397,7 @@ namespace EvbeVan.ExportReportToDb
             for (int counter = 0; counter < targetFields; counter++)
             {
                 commandText.Append("@Src");
-                commandText.Append(m_settings.TargetData.ColumnMappings.GetKey(counter));
+                commandText.Append(manifestSettings.TargetData.ColumnMappings.GetKey(counter));
 
                 if (counter < targetFields - 1)
                 {
