@@ -14,7 +14,7 @@ namespace EvbeVan.ExportReportToDb
     internal class ExportManifest
     {
         public const string CubeFeedManifestFileNamespace = @"http://schemas.evbevan.com/CubeFeedManifest/v2";
-        public const string QueryFilePrefix = "bw";
+        public const string ManifestNamespacePrefix = "bw";
 
         #region "INITIALIZE"
         private XmlDocument m_manifestDoc;
@@ -120,7 +120,7 @@ namespace EvbeVan.ExportReportToDb
             m_manifestDoc.Load(fi.FullName);
 
             m_nsManager = new XmlNamespaceManager(m_manifestDoc.NameTable);
-            m_nsManager.AddNamespace(ExportManifest.QueryFilePrefix, CubeFeedManifestFileNamespace);
+            m_nsManager.AddNamespace(ExportManifest.ManifestNamespacePrefix, CubeFeedManifestFileNamespace);
 
             Console.WriteLine("Manifest initialized");
         }
