@@ -197,12 +197,11 @@ namespace EvbeVan.ExportReportToDb
         QueryFile
     }
 
+    /// <summary>
+    /// The web part on a SharePoint page whose report is exported.
+    /// </summary>
     internal class WebPartElement
     {
-        /// <summary>
-        /// The web part on a SharePoint page whose report is exported.
-        /// </summary>
-
         internal WebPartElement(XmlNode webPartNode)
         {
             m_pageUrl = XmlUtilityMethods.GetRequiredAttributeValue(webPartNode, "pageUrl");
@@ -228,12 +227,11 @@ namespace EvbeVan.ExportReportToDb
         }
     }
 
+    /// <summary>
+    /// The query file that is run against a SharePoint site for the exported report.
+    /// </summary>
     internal class QueryFileElement
     {
-        /// <summary>
-        /// The query file that is run against a SharePoint site for the exported report.
-        /// </summary>
-
         internal QueryFileElement(XmlNode queryFileNode)
         {
             m_filePath = XmlUtilityMethods.GetRequiredAttributeValue(queryFileNode, "filePath");
@@ -279,12 +277,11 @@ namespace EvbeVan.ExportReportToDb
         }
     }
 
+    /// <summary>
+    /// Class containing the details of the reporting database connection.
+    /// </summary>
     internal class TargetDataElement
     {
-        /// <summary>
-        /// Class containing the details of the reporting database connection.
-        /// </summary>
-
         internal TargetDataElement(XmlNode targetDataNode, XmlNamespaceManager nsManager)
         {
             if (!CommandLineUtility.HasAttribute(targetDataNode, "clearTable"))
